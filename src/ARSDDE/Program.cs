@@ -42,6 +42,7 @@ namespace ARSDDE
             // also switch logging on; any other value turns it off.
             Debug = ARSDDE.Properties.Settings.Default.Debug;
             Debug = Debug.ToLower();
+            ARS_Language = ARSDDE.Properties.Settings.Default.ARS_Language;
 
             // Parse Parameters in commandline
             Debug_Print("Before Parse");
@@ -161,8 +162,7 @@ namespace ARSDDE
                                             " /I /B /V /T EDOKA COLD-Dokumentanzeige " +
                                             " /Z /Q /Y /O 1 /X";
 
-                        // ARS_Language is never assigned in the code shown, so it concatenates as
-                        // empty; the ARS_Language setting is not read here.
+                        // ARS_Language holds the ARS_Language setting, read in Main's Init region.
                         Ars_Process.Arguments = "/1 " + ARS_Language +
                                             " /S " + ARS_System +
                                             " /I /B /V /T EDOKA COLD-Dokumentanzeige " +
