@@ -72,6 +72,10 @@ namespace ARSDDE
             try
             {
                 Debug_Print("Start");
+                if (cmd_ok == false)
+                {
+                    throw new ArgumentException("Ein Parameter der Kommandozeile hat keinen Wert.");
+                }
                 Call_OnDemand("Start");
 
                 // Service and topic are both taken from OnDemandClinetString, which defaults to
@@ -148,9 +152,9 @@ namespace ARSDDE
                     if (ARSDDE.Properties.Settings.Default.StartClient.ToLower() == "true")
                     {  
                         ProcessStartInfo Ars_Process = new ProcessStartInfo();
-                        // FileName holds only the file name and WorkingDirectory holds the folder,
-                        // so the executable is found relative to the working directory.
-                        Ars_Process.FileName = Path.GetFileName(ARS_Application);
+                        // A path with a folder is made full, so it is not read from WorkingDirectory,
+                        // where the viewer runs; a bare file name is looked up on PATH.
+                        Ars_Process.FileName = string.IsNullOrEmpty(Path.GetDirectoryName(ARS_Application)) ? ARS_Application : Path.GetFullPath(ARS_Application);
                         Ars_Process.WorkingDirectory = Path.GetDirectoryName(ARS_Application);
 
                         // This argument string, which includes user and password, is overwritten
@@ -188,19 +192,22 @@ namespace ARSDDE
                 case "Logon":
                     // Run
                     int LogonTry = 0;
-                    try
+                    while (true)
                     {
-                        ExecARS(string.Format("LOGON /S {0} /U {1} /P {2}", ARS_System, ARS_User, ARS_Password));
-
-                    }
-                    catch (Exception)
-                    {
-
-                        LogonTry++;
-                        if (LogonTry >= 3)
+                        try
                         {
-                            throw new ArgumentException("3 Loginversuche sind fehlgeschlagen.Bitte erneut versuchen.", "LoginFehler");
-                        } 
+                            ExecARS(string.Format("LOGON /S {0} /U {1} /P {2}", ARS_System, ARS_User, ARS_Password));
+                            break;
+                        }
+                        catch (Exception)
+                        {
+
+                            LogonTry++;
+                            if (LogonTry >= 3)
+                            {
+                                throw new ArgumentException("3 Loginversuche sind fehlgeschlagen.Bitte erneut versuchen.", "LoginFehler");
+                            } 
+                        }
                     }
                     //Thread xx ms aussetzen.
                     System.Threading.Thread.Sleep(Convert.ToInt32(ARSDDE.Properties.Settings.Default.DDESleep));
@@ -303,8 +310,9 @@ namespace ARSDDE
         //Parameter für Auf commandline
         static bool Parse_Commandline(string[] args)
         {
-            // Every exception inside the loop is swallowed, so a switch at the end with no value
-            // is silently left unset. The method always returns true.
+            // A switch at the end with no value, or an empty argument in the value of /c, /e or /f,
+            // throws inside the loop; the switch is left unset and the method returns false.
+            bool complete = true;
             for (int k = 0; k < args.Length; k++)
             {
                 try
@@ -317,11 +325,9 @@ namespace ARSDDE
                             {
                                 int i = k + 1;
                                 string tmp_ars_application = "";
-                                // Collects the following arguments until one starting with "/", so
-                                // paths with spaces can be passed unquoted. If no later argument
-                                // starts with "/", the loop runs past the end and the value is
-                                // lost. An empty argument also throws here.
-                                while (args[i].Substring(0, 1) != "/")
+                                // Collects the following arguments until one starting with "/" or
+                                // the end, so paths with spaces can be passed unquoted.
+                                while (i < args.Length && args[i].Substring(0, 1) != "/")
                                 {
                                     //Trap , for detecting the last Paramter for command line
                                     tmp_ars_application = tmp_ars_application + " " + args[i];
@@ -335,7 +341,7 @@ namespace ARSDDE
                             {
                                 int i = k + 1;
                                 string tmp_ars_application = "";
-                                while (args[i].Substring(0, 1) != "/")
+                                while (i < args.Length && args[i].Substring(0, 1) != "/")
                                 {
                                     //Trap , for detecting the last Paramter for command line
                                     tmp_ars_application = tmp_ars_application + " " + args[i];
@@ -357,9 +363,8 @@ namespace ARSDDE
                             {
                                 int i = k + 1;
                                 string tmp_ars_folder = "";
-                                // The folder name needs a following "/" switch as well, or it
-                                // stays unset.
-                                while (args[i].Substring(0, 1) != "/")
+                                // The folder name is collected the same way.
+                                while (i < args.Length && args[i].Substring(0, 1) != "/")
                                 {
                                     //Trap , for detecting the last Paramter for command line
                                     tmp_ars_folder = tmp_ars_folder + " " + args[i];
@@ -390,9 +395,9 @@ namespace ARSDDE
 
                 }
                 catch
-                { }
+                { complete = false; }
             }
-            return true;
+            return complete;
         }
     }
 }

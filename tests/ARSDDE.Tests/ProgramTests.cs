@@ -11,8 +11,8 @@ namespace ARSDDE.Tests
 {
     /// <summary>
     /// Runs the built ARSDDE.exe under mono as a user would: standard input closed, in a working
-    /// directory of its own below this output folder, with /c naming the viewer stand-in relatively
-    /// and its folder on PATH.
+    /// directory of its own below this output folder, with /c naming the viewer stand-in relatively;
+    /// its folder is not on PATH.
     /// </summary>
     public class ProgramTests
     {
@@ -29,7 +29,7 @@ namespace ARSDDE.Tests
             public string[] Commands { get { return Viewer.Skip(1).ToArray(); } }
         }
 
-        static Process Start(string arguments, string workDir, bool viewerOnPath)
+        static Process Start(string arguments, string workDir)
         {
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "ARSDDE.exe") + "\" " + arguments)
             {
@@ -38,10 +38,6 @@ namespace ARSDDE.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
-            if (viewerOnPath)
-            {
-                start.EnvironmentVariables["PATH"] = BinDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-            }
             Process process = Process.Start(start);
             process.StandardInput.Close();
             return process;
@@ -57,7 +53,7 @@ namespace ARSDDE.Tests
             string dir = NewWorkDir();
             try
             {
-                using (Process process = Start("/c ../Viewer.exe " + arguments, dir, true))
+                using (Process process = Start("/c ../Viewer.exe " + arguments, dir))
                 {
                     // The output ends once ARSDDE and the stand-in it started have both exited.
                     var output = process.StandardOutput.ReadToEndAsync();
@@ -69,8 +65,50 @@ namespace ARSDDE.Tests
                     return new Run
                     {
                         Viewer = output.Result.TrimEnd('\n').Split('\n'),
-                        Log = File.ReadAllText(Directory.GetFiles(dir).Single(f => f.Contains("arsdebug_"))),
+                        Log = ReadLog(dir),
                     };
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        static string ReadLog(string dir)
+        {
+            return File.ReadAllText(Directory.GetFiles(dir).Single(f => f.Contains("arsdebug_")));
+        }
+
+        /// <summary>
+        /// Runs ARSDDE where it must stop on a message box: checks that it still waits after 3 s,
+        /// answers each box with Return until it ends, expects exit code 0 and returns the debug file.
+        /// </summary>
+        static string RunAnsweringMessageBoxes(string arguments)
+        {
+            string dir = NewWorkDir();
+            try
+            {
+                using (Process process = Start(arguments, dir))
+                {
+                    try
+                    {
+                        Assert.False(process.WaitForExit(3000), "ARSDDE ended without waiting on a message box");
+                        for (int i = 0; i < 20 && !process.WaitForExit(500); i++)
+                        {
+                            Process.Start("xdotool", "key Return").WaitForExit(5000);
+                        }
+                        Assert.True(process.HasExited, "the message box was not dismissed");
+                        Assert.Equal(0, process.ExitCode);
+                        return ReadLog(dir);
+                    }
+                    finally
+                    {
+                        if (!process.HasExited)
+                        {
+                            process.Kill();
+                        }
+                    }
                 }
             }
             finally
@@ -97,6 +135,20 @@ namespace ARSDDE.Tests
 
             Assert.Equal("LOGON /S ARCHIV /U hans /P geheim", commands[0]);
             Assert.Equal("OPEN_FOLDER /F " + Folder + " /S /C /R /D", commands[1]);
+
+            // Given last, the folder still ends at the end of the command line.
+            Run folderLast = RunWithViewer("/S ARCHIV /U hans /P geheim /d 4711 /t 13.05.2024 /f " + Folder);
+            Assert.Equal("OPEN_FOLDER /F " + Folder + " /S /C /R /D", folderLast.Commands[1]);
+        }
+
+        [Fact]
+        public void GivesUpAfterThreeFailedLogonsWithoutOpeningTheFolder()
+        {
+            // "true" starts and ends at once, so no viewer answers.
+            string[] log = RunAnsweringMessageBoxes("/c true " + Arguments).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+
+            Assert.Equal(3, log.Count(l => l.StartsWith("LOGON ")));
+            Assert.DoesNotContain(log, l => l.StartsWith("OPEN_FOLDER "));
         }
 
         [Theory]
@@ -152,34 +204,15 @@ namespace ARSDDE.Tests
         [Fact]
         public void ReportsMissingViewerInMessageBoxAndEndsNormally()
         {
-            string dir = NewWorkDir();
-            try
-            {
-                using (Process process = Start("/c fehlt/Fehlt.exe " + Arguments, dir, false))
-                {
-                    try
-                    {
-                        Assert.False(process.WaitForExit(3000), "ARSDDE ended without waiting on a message box");
-                        for (int i = 0; i < 20 && !process.WaitForExit(500); i++)
-                        {
-                            Process.Start("xdotool", "key Return").WaitForExit(5000);
-                        }
-                        Assert.True(process.HasExited, "the message box was not dismissed");
-                        Assert.Equal(0, process.ExitCode);
-                    }
-                    finally
-                    {
-                        if (!process.HasExited)
-                        {
-                            process.Kill();
-                        }
-                    }
-                }
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            RunAnsweringMessageBoxes("/c fehlt/Fehlt.exe " + Arguments);
+        }
+
+        [Fact]
+        public void StopsBeforeStartingTheViewerWhenTheLastSwitchLacksItsValue()
+        {
+            string log = RunAnsweringMessageBoxes("/c ../Viewer.exe /S ARCHIV /U hans /P geheim /f " + Folder + " /t 13.05.2024 /d");
+
+            Assert.DoesNotContain("LOGON ", log);
         }
     }
 }
