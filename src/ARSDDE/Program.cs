@@ -16,7 +16,7 @@ namespace ARSDDE
         static string ARS_System;
         static string ARS_User;
         static string ARS_Password;
-        static string ARS_Foler;
+        static string ARS_Folder;
         static string ARS_DocID;
         static string ARS_Datum;
         static string ARS_Type;
@@ -58,7 +58,7 @@ namespace ARSDDE
                 Debug_Print(string.Format("ARS_System: {0}", ARS_System));
                 Debug_Print(string.Format("ARS_User: {0}", ARS_User));
                 Debug_Print(string.Format("ARS_Password: {0}", "********"));
-                Debug_Print(string.Format("ARS_Folder: {0}", ARS_Foler));
+                Debug_Print(string.Format("ARS_Folder: {0}", ARS_Folder));
                 Debug_Print(string.Format("ARS_DocID: {0}", ARS_DocID));
                 Debug_Print(string.Format("ARS_Datum: {0}", ARS_Datum));
                 Debug_Print(string.Format("ARS_Typ: {0}", ARS_Type));
@@ -214,7 +214,7 @@ namespace ARSDDE
                     break;
                 case "Open_Folder":
 
-                    ExecARS(string.Format("OPEN_FOLDER /F {0} /S /C /R /D", ARS_Foler));
+                    ExecARS(string.Format("OPEN_FOLDER /F {0} /S /C /R /D", ARS_Folder));
                     break;
                 case "Search_Folder":
                     ExecARS("SEARCH_FOLDER");
@@ -229,7 +229,7 @@ namespace ARSDDE
 
                     // Field names and the number of fields depend on the folder; the folder name
                     // must match a case exactly, otherwise only a document id is set.
-                    switch (ARS_Foler)
+                    switch (ARS_Folder)
                     {
                         case "WELVITIX Kundenoutput AGI-OMS für EDOKA User":
                             // The 0 skips the DDESleep pause after each field command.
@@ -370,7 +370,7 @@ namespace ARSDDE
                                     tmp_ars_folder = tmp_ars_folder + " " + args[i];
                                     i++;
                                 }
-                                ARS_Foler = tmp_ars_folder.Trim();
+                                ARS_Folder = tmp_ars_folder.Trim();
 
                             }
                             break;
