@@ -6,6 +6,6 @@ static class Extensions{
     /// Sends the command as a DDE request with a 5000 ms timeout; the reply is discarded.
     /// </summary>
     public static void ExecuteCommand(this NDde.Client.DdeClient client, string command) {
-        string result = client.Request(command, 5000);
+        client.Request(command, 5000);
     }
 }

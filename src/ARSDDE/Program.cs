@@ -144,7 +144,7 @@ namespace ARSDDE
         // Parameter für on demand
         static void Call_OnDemand(string arg)
         {
-            switch (arg.ToString())
+            switch (arg)
             {
                 case "Start":
                     // Starts the viewer only when the StartClient setting is "true" in any case;
@@ -318,8 +318,8 @@ namespace ARSDDE
                 try
                 {
                     // The value after /P is logged as asterisks.
-                    Debug_Print(k > 0 && args[k - 1] == "/P" ? "********" : args[k].ToString());
-                    switch (args[k].ToString())
+                    Debug_Print(k > 0 && args[k - 1] == "/P" ? "********" : args[k]);
+                    switch (args[k])
                     {
                         case "/c":
                             {
